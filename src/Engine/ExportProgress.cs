@@ -1,0 +1,20 @@
+using System;
+using System.Runtime.InteropServices;
+
+namespace ProtonReplay.Engine;
+
+/// <summary>
+/// Progress of an export, held in a zeroed native heap slot.
+/// </summary>
+public sealed unsafe class ExportProgress : IDisposable
+{
+    internal double* Slot { get; private set; } = (double*)NativeMemory.AllocZeroed(sizeof(double));
+
+    /// <summary>Frees the progress slot.</summary>
+    public void Dispose()
+    {
+        NativeMemory.Free(this.Slot);
+        // After this, a repeated Dispose passes null to Free, which does nothing.
+        this.Slot = null;
+    }
+}
