@@ -7,6 +7,8 @@ public sealed class EngineException : Exception
 {
     public int Code { get; }
 
+    public EngineException(string operation, int code) : base($"{operation}: {Describe(code)}") => Code = code;
+
     /// <summary>
     /// Any code not listed here, including a positive one, is reported as an unknown error.
     /// </summary>

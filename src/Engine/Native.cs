@@ -349,6 +349,8 @@ internal static partial class Native
     [LibraryImport(Lib, EntryPoint = "prn_convert_v210_to_bgra")]
     public static unsafe partial int ConvertV210ToBgra(void* src, int srcRowBytes, int width, int height,
         int downscale, int colorimetry, void* dst, int dstRowBytes);
+    [LibraryImport(Lib, EntryPoint = "prn_open_folder", StringMarshalling = StringMarshalling.Utf8)]
+    public static partial int OpenFolder(string path);
     [LibraryImport(Lib, EntryPoint = "prn_window_color_space")]
     public static partial int WindowColorSpace(nint handle, int space);
 }

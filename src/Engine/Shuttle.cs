@@ -23,4 +23,17 @@ public static class Shuttle
     }
 
     public static void Stop() => Native.ShuttleStop();
+
+    /// <summary>The controller's state now.</summary>
+    public static unsafe ShuttleState Poll()
+    {
+        int n = Native.ShuttlePoll(out var s);
+        if (n < 0)
+            throw new EngineException("Reading the ShuttleXpress", n);
+        var report = new ReadOnlySpan<byte>(s.LastReport, Math.Clamp(s.ReportLength, 0, 8)).ToArray();
+        var product = new ReadOnlySpan<byte>(s.Product, 64);
+        int nul = product.IndexOf((byte)0);
+        return new ShuttleState(s.Connected != 0, s.OpenResult, s.Ring, s.Jog, s.Buttons, s.Pressed,
+            s.Reports, report, System.Text.Encoding.UTF8.GetString(nul < 0 ? product : product[..nul]));
+    }
 }

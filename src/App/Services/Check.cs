@@ -2,6 +2,8 @@ using System.Net.NetworkInformation;
 
 namespace ProtonReplay.App.Services;
 
+public enum CheckState { Good, Warn, Info, Bad }
+
 /// <summary>One line of the health check.</summary>
 /// <param name="Fix">What to do when this line is not Good. Empty when there is nothing to do.</param>
 public readonly record struct Check(string Name, CheckState State, string Detail, string Fix = "")

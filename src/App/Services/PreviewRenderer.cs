@@ -151,7 +151,7 @@ public sealed class PreviewRenderer : IDisposable
         public void Dispose() => Bitmap.Dispose();
     }
 
-    public readonly record struct Frames(long Live, int ReplayClip, long Replay);
+    public readonly record struct Frames(long LiveIndex, int Clip, long ClipFrame);
 
     public void Dispose()
     {

@@ -28,8 +28,8 @@ internal static class Spawn
         {
             // The fds stay -1 on failure, so the finally closes nothing.
             if (pipe(fds) != 0) return "";
-            // posix_spawn_file_actions_t is a single pointer on macOS
-            actions = Marshal.AllocHGlobal(IntPtr.Size);
+            // posix_spawn_file_actions_t is a single pointer on macOS and an 80-byte struct in glibc
+            actions = Marshal.AllocHGlobal(OperatingSystem.IsMacOS() ? IntPtr.Size : 80);
             Marshal.WriteIntPtr(actions, IntPtr.Zero);
             if (posix_spawn_file_actions_init(actions) != 0) return "";
             if (posix_spawn_file_actions_adddup2(actions, fds[1], 1) != 0 ||

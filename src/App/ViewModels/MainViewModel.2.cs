@@ -67,21 +67,33 @@ public sealed partial class MainViewModel : ObservableObject, IControlTarget, IA
         return _outputMode is { } m ? (m.FrameDuration, m.TimeScale) : RationalFor(PhaseRate / Math.Max(1, _settings.Phases));
     }
 
-    public IReadOnlyList<ColorChoice> ColorChoices { get; }
-    public IReadOnlyList<DisplayChoice> DisplayChoices { get; }
+    public IReadOnlyList<ColorChoice> ColorChoices { get; } =
+    [
+        new(PreviewColorMode.Auto, "Auto: as the stream says"),
+        new(PreviewColorMode.Bt709, "BT.709"),
+        new(PreviewColorMode.Bt2020, "BT.2020"),
+        new(PreviewColorMode.Bt2020Hlg, "BT.2020 HLG"),
+    ];
+    public IReadOnlyList<DisplayChoice> DisplayChoices { get; } =
+    [
+        new(DisplayColorSpace.Srgb, "sRGB"),
+        new(DisplayColorSpace.DisplayP3, "Display P3"),
+        new(DisplayColorSpace.Bt709, "BT.709"),
+        new(DisplayColorSpace.Native, "The display's own"),
+    ];
     [ObservableProperty] public partial ColorChoice SelectedSourceColor { get; set; }
     [ObservableProperty] public partial DisplayChoice SelectedDisplayColor { get; set; }
-    [ObservableProperty] public partial string DetectedColorText { get; set; }
+    [ObservableProperty] public partial string DetectedColorText { get; set; } = "";
 
     public event Action<DisplayColorSpace> DisplayColorChanged;
 
     [ObservableProperty] public partial bool AutoExport { get; set; }
 
-    public IReadOnlyList<string> MissingChoices { get; }
+    public IReadOnlyList<string> MissingChoices { get; } = ["Hold the last picture", "Black"];
     [ObservableProperty] public partial int MissingIndex { get; set; }
 
     [ObservableProperty] public partial IReadOnlyList<Check> Checks { get; set; }
-    [ObservableProperty] public partial string CheckedAt { get; set; }
+    [ObservableProperty] public partial string CheckedAt { get; set; } = "";
     [ObservableProperty] public partial bool Checking { get; set; }
 
     [RelayCommand]
@@ -140,18 +152,18 @@ public sealed partial class MainViewModel : ObservableObject, IControlTarget, IA
             Log.Write($"preview colour {Name(_renderer.Color)} ({mode})");
     }
 
-    public ObservableCollection<OutputChoice> OutputFormats { get; }
-    public ObservableCollection<ExportChoice> ExportRates { get; }
+    public ObservableCollection<OutputChoice> OutputFormats { get; } = [];
+    public ObservableCollection<ExportChoice> ExportRates { get; } = [];
     [ObservableProperty] public partial OutputChoice SelectedOutputFormat { get; set; }
     [ObservableProperty] public partial ExportChoice SelectedExportRate { get; set; }
-    [ObservableProperty] public partial string InputFormatText { get; set; }
-    [ObservableProperty] public partial string Preset1Text { get; set; }
-    [ObservableProperty] public partial string Preset2Text { get; set; }
-    [ObservableProperty] public partial string Preset3Text { get; set; }
-    [ObservableProperty] public partial string Preset4Text { get; set; }
-    public IReadOnlyList<string> StorageChoices { get; }
+    [ObservableProperty] public partial string InputFormatText { get; set; } = "";
+    [ObservableProperty] public partial string Preset1Text { get; set; } = "";
+    [ObservableProperty] public partial string Preset2Text { get; set; } = "";
+    [ObservableProperty] public partial string Preset3Text { get; set; } = "";
+    [ObservableProperty] public partial string Preset4Text { get; set; } = "";
+    public IReadOnlyList<string> StorageChoices { get; } = ["In RAM", "On disk"];
     public event Action PreviewsUpdated;
-    public ObservableCollection<Clip> Clips { get; }
+    public ObservableCollection<Clip> Clips { get; } = [];
 
     public IReadOnlyList<string> PhaseChoices { get; }
 
@@ -170,13 +182,13 @@ public sealed partial class MainViewModel : ObservableObject, IControlTarget, IA
         }
     }
     [ObservableProperty] public partial IReadOnlyList<DeckLinkDevice> Devices { get; set; }
-    [ObservableProperty] public partial string Status { get; set; }
-    [ObservableProperty] public partial string Warning { get; set; }
+    [ObservableProperty] public partial string Status { get; set; } = "";
+    [ObservableProperty] public partial string Warning { get; set; } = "";
     [ObservableProperty] public partial bool IsReady { get; set; }
     [ObservableProperty] public partial WriteableBitmap LiveImage { get; set; }
     [ObservableProperty] public partial WriteableBitmap ReplayImage { get; set; }
-    [ObservableProperty] public partial string InputText { get; set; }
-    [ObservableProperty] public partial string BufferText { get; set; }
-    [ObservableProperty] public partial string OutputText { get; set; }
-    [ObservableProperty] public partial string DiskText { get; set; }
+    [ObservableProperty] public partial string InputText { get; set; } = "";
+    [ObservableProperty] public partial string BufferText { get; set; } = "";
+    [ObservableProperty] public partial string OutputText { get; set; } = "";
+    [ObservableProperty] public partial string DiskText { get; set; } = "";
 }

@@ -13,9 +13,9 @@ public sealed partial class MainViewModel : ObservableObject, IControlTarget, IA
     /// PropertyChanged only when the new value differs from the stored one, so assigning the same
     /// value again notifies no binding.
     /// </summary>
-    [ObservableProperty] public partial string Notice { get; set; }
-    [ObservableProperty] public partial string LiveText { get; set; }
-    [ObservableProperty] public partial string ReplayText { get; set; }
+    [ObservableProperty] public partial string Notice { get; set; } = "";
+    [ObservableProperty] public partial string LiveText { get; set; } = "";
+    [ObservableProperty] public partial string ReplayText { get; set; } = "";
     [ObservableProperty] public partial bool ReplayOnAir { get; set; }
     [ObservableProperty] public partial bool IsPlaying { get; set; }
     [ObservableProperty] public partial bool IsLoop { get; set; }
@@ -34,7 +34,7 @@ public sealed partial class MainViewModel : ObservableObject, IControlTarget, IA
 
     [ObservableProperty] public partial bool MarkArmedOnLive { get; set; }
     [ObservableProperty] public partial bool MarkArmedOnClip { get; set; }
-    [ObservableProperty] public partial string MarkArmedText { get; set; }
+    [ObservableProperty] public partial string MarkArmedText { get; set; } = "";
     [ObservableProperty] public partial long MarkInPoint { get; set; }
 
     [ObservableProperty] public partial double PhaseRate { get; set; }

@@ -205,45 +205,7 @@ public sealed partial class MainViewModel : ObservableObject, IControlTarget, IA
         ApplyApi();
         // Loading and attaching take a while; the window should not wait for
         // them before it is shown.
-        _ = StartAsync();
-    }
-
-    async Task StartAsync()
-    {
-        var ct = _cts.Token;
-        try
-        {
-            // WaitAsync lets cancellation return at once even while initialization keeps running
-            // on its pool thread.
-            _engine = await Task.Run(() => ReplayEngine.InitializeBundledRuntime(), ct).WaitAsync(ct);
-        }
-        catch (OperationCanceledException)
-        {
-            return;
-        }
-        catch (FileNotFoundException e)
-        {
-            Status = $"The replay engine is not installed: {e.FileName}";
-            return;
-        }
-        catch (EngineException e)
-        {
-            Status = e.Message;
-            return;
-        }
-        StatusIcon = "✓";
-
-        _aging = new Timer(_ => Rejudge(), null, TimeSpan.FromMinutes(5), Timeout.InfiniteTimeSpan);
-
-        await AttachAsync(ct);
-        Status = Clips.Count switch
-        {
-            0 => "Capturing…",
-            1 => "1 clip already here",
-            _ => $"{Clips.Count} clips already here",
-        };
-        if (SelectedClip is { } first)
-            Status += " · selected — Space plays";
+        _ = StartBuffer();
     }
 
     async Task AttachAsync(CancellationToken ct)

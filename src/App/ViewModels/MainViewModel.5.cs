@@ -384,7 +384,7 @@ public sealed partial class MainViewModel : ObservableObject, IControlTarget, IA
             Log.Write(string.Create(System.Globalization.CultureInfo.InvariantCulture,
                 $"state clip={replay.Clip} pos={replay.Position:0.0} speed={replay.Speed:0.00} loop={replay.Loop} source={output.Source} " +
                 $"oldest={input.Oldest} newest={input.Newest} " +
-                $"completed={output.FramesCompleted} late={output.FramesLate} dropped={output.FramesDropped} black={output.FramesBlack} shown={output.ShownIndex}" + codec));
+                $"completed={output.FramesCompleted} late={output.FramesLate} dropped={output.FramesDropped} black={output.FramesBlack} shown={output.ShownIndex}{codec}"));
         }
     }
 

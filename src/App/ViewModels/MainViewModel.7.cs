@@ -200,7 +200,7 @@ public sealed partial class MainViewModel : ObservableObject, IControlTarget, IA
                 $"Clip not created: {(outPoint - inPoint + 1) / seconds:0.0} s takes " +
                 $"{wanted / 1e9:0.0} GB and the clips already" +
                 $" hold {ClipsInRam / 1e9:0.0} of the {ClipRamBudget / 1e9:0.0} GB this machine can spare." +
-                " Keep the clips on a disk in Settings, or remove one.");
+                $" Keep the clips on a disk in Settings, or remove one.");
             Log.Write(string.Create(CultureInfo.InvariantCulture,
                 $"clip refused: {wanted / 1e9:0.0} GB wanted, {ClipsInRam / 1e9:0.0} of {ClipRamBudget / 1e9:0.0} GB held in RAM"));
             return;

@@ -42,7 +42,7 @@ public sealed partial class MainViewModel : ObservableObject, IControlTarget, IA
             // GiB to bytes, e.g. 1.5 GiB gives 1,610,612,736 bytes.
             ulong bytes = (ulong)(ram * 1024 * 1024 * 1024.0);
             this.Status = string.Create(CultureInfo.InvariantCulture, $"Reserving {ram:0.#} GiB of RAM…");
-            var engine = await Task.Run(() => new ReplayEngine(this.InputDevice, this.OutputDevice, this._format, bytes, this.BufferSeconds), ct);
+            var engine = await Task.Run(() => new ReplayEngine(bytes), ct);
             // If the token fired while the engine was being built, that engine is disposed here so
             // its reserved memory is not kept.
             if (ct.IsCancellationRequested)
@@ -85,7 +85,7 @@ public sealed partial class MainViewModel : ObservableObject, IControlTarget, IA
                     var folder = this._settings.RingFolder;
                     // Off the UI thread: the window must stay responsive while the folder is checked.
                     var file = Path.Combine(folder, "ring.v210");
-                    string refused = await Task.Run(() => FileStore.EnsureRoom(folder, need));
+                    string refused = await Task.Run(() => Storage.Prepare(folder, need, file));
                     if (refused.Length > 0)
                         {
                         this.Status = "Buffer stays in RAM: " + refused;

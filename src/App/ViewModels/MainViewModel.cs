@@ -22,7 +22,7 @@ namespace ProtonReplay.App.ViewModels;
 public sealed partial class MainViewModel : ObservableObject, IControlTarget, IApiTarget, IDisposable
 {
     [DllImport("libc", EntryPoint = "sysctlbyname", ExactSpelling = true)]
-    internal static extern unsafe int SysctlByName(byte* __name_native, ulong* __value_native, nuint* __size_native, nint __newValue_native, nuint __newLength_native);
+    internal static extern int Sysctl(string name, out ulong value, ref nuint size, nint newValue, nuint newLength);
 
     private const double SlotBytes = 5537792;    // one frame rounded UP to the buffer's alignment
     private readonly Settings _settings = Settings.Load();
@@ -34,7 +34,7 @@ public sealed partial class MainViewModel : ObservableObject, IControlTarget, IA
     private PreviewRenderer? _renderer;
     private CancellationTokenSource? _starting;
     private InputStatus _input;
-    private ReplayState? _replay;
+    private ReplayState _replay;
     private volatile int _livePhase;
     private double _nativePercent = 25;
     private long _lastStateLog;
@@ -53,6 +53,29 @@ public sealed partial class MainViewModel : ObservableObject, IControlTarget, IA
     private bool _choosingFormats;
     private InputStatus _formatsFor;
     private readonly List<Task> _exports = new List<Task>();
+    private ControlApi? _api;
+    private bool _settingsLoaded;
+    private static bool _testLossDone;
+    private bool _disposed;
+    private bool _measuringFreeSpace;
+    private long _freeSpaceAt;
+    private long _freeBytes;
+    private long _polledAt;
+    private TimeSpan _gcPaused;
+    private FourCC _reportedColor;
+    private int _reportedEotf;
+    private string _liveTc = "";
+    private string _replayTc = "";
+    private bool _targetPinned;
+    /// <summary>What the last HTTP event did, for /api/state.</summary>
+    private string LastEvent { get; set; } = "";
+    /// <summary>The highest phase rate a buffer is sized for, in frames a second.</summary>
+    private const double MaxPhaseRate = 60;
+    /// <summary>Memory left to the system and the previews when clips are kept in RAM.</summary>
+    private const long RamMarginBytes = 2L << 30;
+    private const string NoInputText = "No signal on the input";
+    private const string NoDriverText = "No DeckLink driver: install Desktop Video";
+    private const string NoCardText = "No DeckLink card found: plug one in";
 
 public MainViewModel()
 {
@@ -118,6 +141,11 @@ public MainViewModel()
 }
 
 public ShuttleViewModel Shuttle { get; }
+
+[ObservableProperty] public partial bool ApiEnabled { get; set; }
+[ObservableProperty] public partial int ApiPort { get; set; }
+[ObservableProperty] public partial string ApiToken { get; set; } = "";
+[ObservableProperty] public partial string ApiText { get; set; } = "";
 
 public KeyboardViewModel Keyboard { get; }
 

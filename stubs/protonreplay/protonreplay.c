@@ -1,0 +1,1 @@
+int prn_device_count(void){return 0;}
