@@ -1,6 +1,8 @@
 using Avalonia;
 using ProtonReplay.App.Models;
 using System.IO;
+using System.Runtime.InteropServices;
+using Microsoft.Win32.SafeHandles;
 using System.Text;
 
 namespace ProtonReplay.App;
@@ -126,7 +128,7 @@ static class Program
         try
         {
             // Missing or non-numeric fields read as 0.
-            var parts = File.ReadAllText(LockPath).Split(' ');
+            var parts = ReadUnlocked(LockPath).Split(' ');
             return (parts.Length > 0 && int.TryParse(parts[0],
                         System.Globalization.CultureInfo.InvariantCulture, out var pid)
                     ? pid
@@ -142,6 +144,24 @@ static class Program
             return (0, 0);
         }
     }
+
+    /// <summary>
+    /// .NET reads a file under a shared flock on Linux and macOS, which the holder's exclusive one
+    /// refuses, so there the file is opened through the C library, which takes no lock.
+    /// </summary>
+    private static string ReadUnlocked(string path)
+    {
+        if (OperatingSystem.IsWindows())
+            return File.ReadAllText(path);
+        int fd = open(path, 0);
+        if (fd < 0)
+            throw new IOException($"{path} cannot be opened (errno {Marshal.GetLastPInvokeError()})");
+        using var stream = new FileStream(new SafeFileHandle(fd, true), FileAccess.Read);
+        return new StreamReader(stream).ReadToEnd();
+    }
+
+    [DllImport("libc", SetLastError = true)]
+    private static extern int open(string path, int flags);
 
     // Avalonia configuration, also used by previewer
     public static AppBuilder BuildAvaloniaApp()

@@ -52,7 +52,7 @@ public sealed class Settings
 
     [JsonIgnore]
     public static string Folder => Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "PROTON Replay");
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.DoNotVerify), "PROTON Replay");
 
     [JsonIgnore]
     private static string FilePath => Path.Combine(Folder, "settings.json");

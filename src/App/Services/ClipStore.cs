@@ -28,7 +28,7 @@ public sealed class ClipStore
     public string Folder { get; }
 
     public static string DefaultFolder => Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.MyVideos), "PROTON Replay");
+        Environment.GetFolderPath(Environment.SpecialFolder.MyVideos, Environment.SpecialFolderOption.DoNotVerify), "PROTON Replay");
 
     public long FreeBytes
     {

@@ -9,7 +9,7 @@ public static class Log
 {
     public static string Folder { get; } = OperatingSystem.IsMacOS()
         ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Library", "Logs", "PROTON Replay")
-        : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "PROTON Replay", "Logs");
+        : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.DoNotVerify), "PROTON Replay", "Logs");
 
     /// <summary>
     /// The name is fixed once, at first use of the class, so every line of a run goes to one file.

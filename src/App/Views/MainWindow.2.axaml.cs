@@ -25,7 +25,7 @@ public partial class MainWindow : Window
         row.BindClass("failed", new Binding("Failed"), null);
         // The note is the tooltip for the whole row. Children that set their own tip show that one
         // instead.
-        row.Bind(ToolTip.TipProperty, new Binding("Note"));
+        row.Bind(ToolTip.TipProperty, new Binding("StateText"));
 
         // Styles added to the row match the row itself, so a failed row dims at 0.35 opacity along
         // with every child.
@@ -59,16 +59,16 @@ public partial class MainWindow : Window
         };
         row.Children.Add(number);
         Grid.SetColumn(number, 0);
-        number.Bind(TextBlock.TextProperty, new Binding("Id"));
+        number.Bind(TextBlock.TextProperty, new Binding("Number"));
         ToolTip.SetTip(number, "Its number on the timeline, whatever it is called");
 
         var label = new TextBlock { VerticalAlignment = VerticalAlignment.Center };
         row.Children.Add(label);
         Grid.SetColumn(label, 1);
-        // The label and the editor share column 1. They are bound to opposite values of Editing,
+        // The label and the editor share column 1. They are bound to opposite values of Renaming,
         // so only one of them shows at a time.
-        label.Bind(Visual.IsVisibleProperty, new Binding("!Editing"));
-        label.Bind(TextBlock.TextProperty, new Binding("Label"));
+        label.Bind(Visual.IsVisibleProperty, new Binding("!Renaming"));
+        label.Bind(TextBlock.TextProperty, new Binding("Name"));
 
         var editor = new TextBox
         {
@@ -79,18 +79,19 @@ public partial class MainWindow : Window
         };
         row.Children.Add(editor);
         Grid.SetColumn(editor, 1);
-        editor.Bind(Visual.IsVisibleProperty, new Binding("Editing"));
-        editor.Bind(TextBox.TextProperty, new Binding("EditName") { Mode = BindingMode.TwoWay });
-        // Shown while EditName is empty. For Id 7 it reads "Clip 7".
-        editor.Bind(TextBox.PlaceholderTextProperty, new Binding("Id") { StringFormat = "Clip {0}" });
+        editor.Bind(Visual.IsVisibleProperty, new Binding("Renaming"));
+        editor.Bind(TextBox.TextProperty, new Binding("NewName") { Mode = BindingMode.TwoWay });
+        // Shown while NewName is empty. For Number 7 it reads "Clip 7".
+        editor.Bind(TextBox.PlaceholderTextProperty, new Binding("Number") { StringFormat = "Clip {0}" });
 
+        // A key binding is no control and has no data context, so it reads the editor's.
         // These gestures fire only while the editor has focus.
         var enter = new KeyBinding { Gesture = KeyGesture.Parse("Enter") };
-        enter.Bind(KeyBinding.CommandProperty, new Binding("KeepCommand"));
+        enter.Bind(KeyBinding.CommandProperty, new Binding("DataContext.KeepNameCommand") { Source = editor });
         editor.KeyBindings.Add(enter);
 
         var escape = new KeyBinding { Gesture = KeyGesture.Parse("Escape") };
-        escape.Bind(KeyBinding.CommandProperty, new Binding("LeaveCommand"));
+        escape.Bind(KeyBinding.CommandProperty, new Binding("DataContext.CancelRenameCommand") { Source = editor });
         editor.KeyBindings.Add(escape);
 
         var buttons = new StackPanel
@@ -107,37 +108,37 @@ public partial class MainWindow : Window
         var rename = new Button { Content = "Rename", Focusable = false };
         rename.Classes.Add("row");
         buttons.Children.Add(rename);
-        rename.Bind(Visual.IsVisibleProperty, new Binding("!Editing"));
-        rename.Bind(Button.CommandProperty, new Binding("RenameCommand"));
+        rename.Bind(Visual.IsVisibleProperty, new Binding("!Renaming"));
+        rename.Bind(Button.CommandProperty, new Binding("BeginRenameCommand"));
         ToolTip.SetTip(rename, "Give this clip a name");
 
         var keep = new Button { Content = "Keep", Focusable = false };
         keep.Classes.Add("row");
         buttons.Children.Add(keep);
-        keep.Bind(Visual.IsVisibleProperty, new Binding("Editing"));
-        keep.Bind(Button.CommandProperty, new Binding("KeepCommand"));
+        keep.Bind(Visual.IsVisibleProperty, new Binding("Renaming"));
+        keep.Bind(Button.CommandProperty, new Binding("KeepNameCommand"));
         ToolTip.SetTip(keep, "Enter keeps it, Escape leaves it");
 
         var source = new TextBlock();
         row.Children.Add(source);
         Grid.SetColumn(source, 3);
-        source.Bind(TextBlock.TextProperty, new Binding("Source"));
+        source.Bind(TextBlock.TextProperty, new Binding("CreatedText"));
 
         var inPoint = new TextBlock();
         row.Children.Add(inPoint);
         Grid.SetColumn(inPoint, 4);
-        inPoint.Bind(TextBlock.TextProperty, new Binding("Inp"));
+        inPoint.Bind(TextBlock.TextProperty, new Binding("StartTimecode"));
         ToolTip.SetTip(inPoint, "Timecode of the clip's first frame");
 
         var duration = new TextBlock { Foreground = new ImmutableSolidColorBrush(0xFF808080) };
         row.Children.Add(duration);
         Grid.SetColumn(duration, 5);
-        duration.Bind(TextBlock.TextProperty, new Binding("Dur"));
+        duration.Bind(TextBlock.TextProperty, new Binding("Duration"));
 
         var note = new TextBlock { Foreground = new ImmutableSolidColorBrush(0xFF808080) };
         row.Children.Add(note);
         Grid.SetColumn(note, 6);
-        note.Bind(TextBlock.TextProperty, new Binding("Note"));
+        note.Bind(TextBlock.TextProperty, new Binding("StateText"));
 
         return row;
     }

@@ -60,7 +60,7 @@ public partial class MainWindow : Window
             TextTrimming = TextTrimming.CharacterEllipsis
         };
         DockPanel.SetDock(name, Dock.Left);
-        name.Bind(TextBlock.TextProperty, new Binding("Name"));
+        name.Bind(TextBlock.TextProperty, new Binding("Label"));
         row.Children.Add(name);
 
         // Added last and left undocked, so the DockPanel gives the picker all the remaining width.
@@ -97,7 +97,7 @@ public partial class MainWindow : Window
             FontSize = 11,
             Foreground = new ImmutableSolidColorBrush(0xFF808080)
         };
-        caption.Bind(TextBlock.TextProperty, new Binding("Label"));
+        caption.Bind(TextBlock.TextProperty, new Binding("Position"));
         cell.Children.Add(caption);
 
         // The value is kept between 1 and 100. MinWidth 0 lets the box shrink to its grid column.
@@ -108,7 +108,7 @@ public partial class MainWindow : Window
             Maximum = 100,
             Increment = 5
         };
-        value.Bind(NumericUpDown.ValueProperty, new Binding("Value"));
+        value.Bind(NumericUpDown.ValueProperty, new Binding("Percent"));
         // The "0" format shows whole numbers only, so 37.6 displays as 38.
         value.FormatString = "0";
         value.ShowButtonSpinner = false;

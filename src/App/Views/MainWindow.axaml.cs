@@ -3,6 +3,7 @@ using System.IO;
 using System.Threading.Tasks;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Platform;
@@ -25,6 +26,11 @@ public partial class MainWindow : Window
         // or button can't swallow a shortcut first.
         AddHandler(KeyDownEvent, OnKeyDown, RoutingStrategies.Tunnel);
         AddHandler(KeyUpEvent, OnKeyUp, RoutingStrategies.Tunnel);
+        // The rows of the clip list and of the shuttle's two lists are built in code.
+        ClipList.ItemTemplate = new FuncDataTemplate<Clip>((_, _) => BuildClipRow());
+        ShuttleButtons.ItemTemplate = new FuncDataTemplate<ShuttleButton>((_, _) => BuildInputRow());
+        RingSpeeds.ItemTemplate = new FuncDataTemplate<RingStep>((_, _) => BuildValueCell());
+        RingSpeeds.ItemsPanel = SevenColumnPanel;
         ClipList.DoubleTapped += (_, _) => (DataContext as MainViewModel)?.PlayClip();
         LiveBorder.PointerPressed += (_, _) => (DataContext as MainViewModel)?.ChooseMarkTarget(false);
         ReplayBorder.PointerPressed += (_, _) => (DataContext as MainViewModel)?.ChooseMarkTarget(true);
