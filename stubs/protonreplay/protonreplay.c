@@ -211,7 +211,7 @@ typedef struct {
     char *path;
     uint8_t *mem; /* frames in memory when there is no path */
     meta_t *meta;
-    int64_t frames, written, lost;
+    int64_t frames, written, lost, known; /* known: leading frames whose header is known */
     double phase_rate;
 } clip_t;
 
@@ -822,6 +822,16 @@ static int start_save(engine *e, int from_clip, int64_t first, int64_t last, con
     pthread_mutex_lock(&e->lock);
     int k = clip_new(e, last - first + 1, path, rate);
     if (k < 0) { pthread_mutex_unlock(&e->lock); return k; }
+    /* The headers of the frames still held are known at once, before their pictures are copied. */
+    clip_t *c = &e->clips[k];
+    for (meta_t m; c->known < c->frames; c->known++) {
+        if (from_clip >= 0) {
+            clip_t *src = &e->clips[from_clip];
+            if (first + c->known >= src->known && first + c->known >= src->written) break;
+            m = src->meta[first + c->known];
+        } else if (!frame_at(e, first + c->known, &m, NULL)) break;
+        c->meta[c->known] = m;
+    }
     job_t *j = malloc(sizeof *j);
     *j = (job_t){e, k, from_clip, first};
     pthread_t t;
@@ -871,7 +881,7 @@ int prn_clip_open(engine *e, const char *path, int width, int height, int row_by
     c->used = 1;
     c->fd = fd;
     c->path = strdup(path);
-    c->frames = c->written = frames;
+    c->frames = c->written = c->known = frames;
     c->phase_rate = phase_rate;
     c->state = 1;
     c->meta = calloc((size_t)(frames ? frames : 1), sizeof *c->meta);
@@ -915,7 +925,7 @@ int prn_clip_frame_info(engine *e, int clip, int64_t frame, prn_frame_info *info
     memset(info, 0, sizeof *info);
     pthread_mutex_lock(&e->lock);
     clip_t *c = clip_get(e, clip);
-    int r = !c ? E_ARG : frame < 0 || frame >= c->written ? E_GONE : OK;
+    int r = !c ? E_ARG : frame < 0 || (frame >= c->written && frame >= c->known) ? E_GONE : OK;
     if (r == OK) to_info(info, frame, &c->meta[frame]);
     pthread_mutex_unlock(&e->lock);
     return r;

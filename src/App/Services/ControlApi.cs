@@ -106,16 +106,20 @@ public sealed class ControlApi : IDisposable
             path = "/";
         }
 
-        if (_token.Length > 0 && !Allowed(request))
-        {
-            Send(context, 401, new ApiResult(false, "A token is needed: Authorization: Bearer <token>"));
-            return;
-        }
-
+        // A browser's preflight carries no token, and asks which headers and methods it may send.
         if (request.HttpMethod == "OPTIONS")
         {
             context.Response.StatusCode = 204;
+            context.Response.Headers["Access-Control-Allow-Origin"] = "*";
+            context.Response.Headers["Access-Control-Allow-Methods"] = "GET, POST, OPTIONS";
+            context.Response.Headers["Access-Control-Allow-Headers"] = "Authorization, Content-Type";
             context.Response.Close();
+            return;
+        }
+
+        if (_token.Length > 0 && !Allowed(request))
+        {
+            Send(context, 401, new ApiResult(false, "A token is needed: Authorization: Bearer <token>"));
             return;
         }
 
