@@ -1186,7 +1186,7 @@ int prn_replay_set_speed(engine *e, int k, double speed) {
 }
 
 int prn_replay_step(engine *e, int k, int frames) {
-    CHANNEL_CALL({ ch->speed = 0; place(e, ch, floor(ch->position + 1e-9) + frames); })
+    CHANNEL_CALL({ ch->speed = 0; place(e, ch, ch->position + frames); })
 }
 
 int prn_replay_set_range(engine *e, int k, double in, double out) {

@@ -73,12 +73,12 @@ public sealed class Rig : IDisposable
         return rig;
     }
 
-    public static async Task Until(Func<bool> done, int ms = 15000)
+    public static async Task Until(Func<bool> done, int ms = 15000, [CallerArgumentExpression(nameof(done))] string what = "")
     {
         var end = Environment.TickCount64 + ms;
         while (!done())
         {
-            if (Environment.TickCount64 > end) throw new TimeoutException("waited " + ms + " ms");
+            if (Environment.TickCount64 > end) throw new TimeoutException($"waited {ms} ms for {what}");
             await Task.Delay(20);
         }
     }
