@@ -318,6 +318,17 @@ static int64_t oldest_of(engine *e) {
     return e->newest - held + 1;
 }
 
+/* The header of a frame on the disk tail, worked out from its index. */
+static int disk_header(engine *e, int64_t index, meta_t *meta) {
+    if (e->disk_fd < 0 || index < oldest_of(e) || index > e->newest || e->disk_index[index % e->disk_slots] != index)
+        return 0;
+    meta->capture_frame = index / e->phases;
+    meta->phase = (int32_t)(index % e->phases);
+    meta->timecode = bcd(meta->capture_frame, (int)llround((double)e->mode->scale / e->mode->duration));
+    meta->hw_us = 0;
+    return 1;
+}
+
 /* A held frame's pixels and header: in RAM, or read back from the disk tail into tmp. */
 static const uint8_t *frame_at(engine *e, int64_t index, meta_t *meta, uint8_t *tmp) {
     if (index < 0 || index > e->newest || index < oldest_of(e)) return NULL;
@@ -326,16 +337,10 @@ static const uint8_t *frame_at(engine *e, int64_t index, meta_t *meta, uint8_t *
         if (meta) *meta = e->ring_meta[slot];
         return e->ring + slot * SLOTBYTES;
     }
-    if (e->disk_fd < 0 || !tmp) return NULL;
-    int64_t ds = index % e->disk_slots;
-    if (e->disk_index[ds] != index) return NULL;
-    if (pread(e->disk_fd, tmp, FRAMEBYTES, (off_t)ds * SLOTBYTES) != (ssize_t)FRAMEBYTES) return NULL;
-    if (meta) {
-        meta->capture_frame = index / (e->phases ? e->phases : 1);
-        meta->phase = (int32_t)(index % (e->phases ? e->phases : 1));
-        meta->timecode = bcd(meta->capture_frame, (int)llround((double)e->mode->scale / e->mode->duration));
-        meta->hw_us = 0;
-    }
+    meta_t m;
+    if (!tmp || !disk_header(e, index, &m)) return NULL;
+    if (pread(e->disk_fd, tmp, FRAMEBYTES, (off_t)(index % e->disk_slots) * SLOTBYTES) != (ssize_t)FRAMEBYTES) return NULL;
+    if (meta) *meta = m;
     return tmp;
 }
 
@@ -584,12 +589,7 @@ int prn_frame_get_info(engine *e, int64_t index, prn_frame_info *info) {
     if (slot >= 0 && index <= e->newest && e->ring_index[slot] == index) {
         to_info(info, index, &e->ring_meta[slot]);
         r = OK;
-    } else if (e->disk_fd >= 0 && index >= oldest_of(e) && index <= e->newest &&
-               e->disk_index[index % e->disk_slots] == index) {
-        m.capture_frame = index / e->phases;
-        m.phase = (int32_t)(index % e->phases);
-        m.timecode = bcd(m.capture_frame, (int)llround((double)e->mode->scale / e->mode->duration));
-        m.hw_us = 0;
+    } else if (disk_header(e, index, &m)) {
         to_info(info, index, &m);
         r = OK;
     }
@@ -829,7 +829,7 @@ static int start_save(engine *e, int from_clip, int64_t first, int64_t last, con
             clip_t *src = &e->clips[from_clip];
             if (first + c->known >= src->known && first + c->known >= src->written) break;
             m = src->meta[first + c->known];
-        } else if (!frame_at(e, first + c->known, &m, NULL)) break;
+        } else if (!frame_at(e, first + c->known, &m, NULL) && !disk_header(e, first + c->known, &m)) break;
         c->meta[c->known] = m;
     }
     job_t *j = malloc(sizeof *j);
