@@ -776,7 +776,8 @@ static void *save_worker(void *arg) {
         }
         if (f) memcpy(frame, f, FRAMEBYTES);
         else {
-            memset(frame, 0, FRAMEBYTES);
+            /* A frame already gone is kept as black, and counted. */
+            fill_box(frame, 0, 0, WIDTH, HEIGHT, 64, 512, 512);
             c->lost++;
         }
         uint8_t *mem = c->mem;

@@ -29,6 +29,11 @@ public sealed class Rig : IDisposable
     internal static void Initialize()
     {
         Directory.CreateDirectory(Home);
+        // Clips are hundreds of megabytes: the home goes when the run does.
+        AppDomain.CurrentDomain.ProcessExit += (_, _) =>
+        {
+            try { Directory.Delete(Home, true); } catch (IOException) { }
+        };
         mkfifo(Shuttle, 0x1B6);
         Set("HOME", Home);
         Set("XDG_DATA_HOME", null);
