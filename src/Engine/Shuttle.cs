@@ -31,9 +31,8 @@ public static class Shuttle
         if (n < 0)
             throw new EngineException("Reading the ShuttleXpress", n);
         var report = new ReadOnlySpan<byte>(s.LastReport, Math.Clamp(s.ReportLength, 0, 8)).ToArray();
-        var product = new ReadOnlySpan<byte>(s.Product, 64);
-        int nul = product.IndexOf((byte)0);
+        // The product is a NUL-terminated UTF-8 field, read as DeckLink reads its names.
         return new ShuttleState(s.Connected != 0, s.OpenResult, s.Ring, s.Jog, s.Buttons, s.Pressed,
-            s.Reports, report, System.Text.Encoding.UTF8.GetString(nul < 0 ? product : product[..nul]));
+            s.Reports, report, System.Runtime.InteropServices.Marshal.PtrToStringUTF8((nint)s.Product) ?? "");
     }
 }

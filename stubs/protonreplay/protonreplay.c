@@ -244,6 +244,7 @@ typedef struct engine {
     int64_t disk_slots, disk_written, disk_lost;
     int64_t *disk_index;
     uint8_t *background;
+    uint8_t *scratch; /* a frame read back from a file, used only under lock */
     channel_t channels[MAX_CHANNELS];
     clip_t clips[MAX_CLIPS];
     int workers;
@@ -266,6 +267,7 @@ void *prn_engine_create(uint64_t buffer_bytes, uint32_t flags) {
     e->ring_index = malloc((size_t)slots * sizeof *e->ring_index);
     for (int64_t i = 0; i < slots; i++) e->ring_index[i] = -1;
     e->ring_format = V210;
+    e->scratch = malloc(FRAMEBYTES);
     e->newest = -1;
     e->disk_fd = -1;
     for (int i = 0; i < 4; i++) e->quad_order[i] = i;
@@ -342,6 +344,11 @@ static const uint8_t *frame_at(engine *e, int64_t index, meta_t *meta, uint8_t *
     if (pread(e->disk_fd, tmp, FRAMEBYTES, (off_t)(index % e->disk_slots) * SLOTBYTES) != (ssize_t)FRAMEBYTES) return NULL;
     if (meta) *meta = m;
     return tmp;
+}
+
+/* A held frame's header, wherever the frame is. */
+static int header_at(engine *e, int64_t index, meta_t *meta) {
+    return frame_at(e, index, meta, NULL) != NULL || disk_header(e, index, meta);
 }
 
 /* The next slot: the frame it held goes to the disk tail first, if there is one. */
@@ -584,15 +591,8 @@ int prn_frame_get_info(engine *e, int64_t index, prn_frame_info *info) {
     memset(info, 0, sizeof *info);
     pthread_mutex_lock(&e->lock);
     meta_t m;
-    int r = E_GONE;
-    int64_t slot = index >= 0 && e->newest >= 0 ? index % e->ram_cap : -1;
-    if (slot >= 0 && index <= e->newest && e->ring_index[slot] == index) {
-        to_info(info, index, &e->ring_meta[slot]);
-        r = OK;
-    } else if (disk_header(e, index, &m)) {
-        to_info(info, index, &m);
-        r = OK;
-    }
+    int r = header_at(e, index, &m) ? OK : E_GONE;
+    if (r == OK) to_info(info, index, &m);
     pthread_mutex_unlock(&e->lock);
     return r;
 }
@@ -600,17 +600,15 @@ int prn_frame_get_info(engine *e, int64_t index, prn_frame_info *info) {
 int prn_frame_copy(engine *e, int64_t index, void *dst, int dst_row_bytes, prn_frame_info *info) {
     if (!e || !dst || !info || dst_row_bytes < ROWBYTES) return E_ARG;
     memset(info, 0, sizeof *info);
-    uint8_t *tmp = malloc(FRAMEBYTES);
     pthread_mutex_lock(&e->lock);
     meta_t m;
-    const uint8_t *f = frame_at(e, index, &m, tmp);
+    const uint8_t *f = frame_at(e, index, &m, e->scratch);
     if (f) {
         for (int row = 0; row < HEIGHT; row++)
             memcpy((uint8_t *)dst + (size_t)row * dst_row_bytes, f + (size_t)row * ROWBYTES, ROWBYTES);
         to_info(info, index, &m);
     }
     pthread_mutex_unlock(&e->lock);
-    free(tmp);
     return f ? OK : E_GONE;
 }
 
@@ -704,14 +702,12 @@ int prn_frame_preview_bgra(engine *e, int64_t index, int down, int color, void *
                            int dst_row_bytes, prn_frame_info *info) {
     if (!e || !info) return E_ARG;
     memset(info, 0, sizeof *info);
-    uint8_t *tmp = malloc(FRAMEBYTES);
     pthread_mutex_lock(&e->lock);
     meta_t m;
-    const uint8_t *f = frame_at(e, index, &m, tmp);
+    const uint8_t *f = frame_at(e, index, &m, e->scratch);
     int r = f ? convert(f, ROWBYTES, WIDTH, HEIGHT, down, color, dst, dst_row_bytes) : E_GONE;
     if (r == OK) to_info(info, index, &m);
     pthread_mutex_unlock(&e->lock);
-    free(tmp);
     return r;
 }
 
@@ -758,7 +754,7 @@ typedef struct { engine *e; int clip, from_clip; int64_t first; } job_t;
 static void *save_worker(void *arg) {
     job_t *j = arg;
     engine *e = j->e;
-    uint8_t *frame = malloc(FRAMEBYTES), *tmp = malloc(FRAMEBYTES);
+    uint8_t *frame = malloc(FRAMEBYTES);
     pthread_mutex_lock(&e->lock);
     clip_t *c = &e->clips[j->clip];
     int64_t frames = c->frames;
@@ -769,10 +765,10 @@ static void *save_worker(void *arg) {
         const uint8_t *f;
         if (j->from_clip >= 0) {
             clip_t *src = &e->clips[j->from_clip];
-            f = src->used ? clip_frame(src, j->first + i, tmp) : NULL;
+            f = src->used ? clip_frame(src, j->first + i, e->scratch) : NULL;
             if (f) m = src->meta[j->first + i];
         } else {
-            f = frame_at(e, j->first + i, &m, tmp);
+            f = frame_at(e, j->first + i, &m, e->scratch);
         }
         if (f) memcpy(frame, f, FRAMEBYTES);
         else {
@@ -814,7 +810,6 @@ static void *save_worker(void *arg) {
     pthread_cond_broadcast(&e->workers_done);
     pthread_mutex_unlock(&e->lock);
     free(frame);
-    free(tmp);
     free(j);
     return NULL;
 }
@@ -830,7 +825,7 @@ static int start_save(engine *e, int from_clip, int64_t first, int64_t last, con
             clip_t *src = &e->clips[from_clip];
             if (first + c->known >= src->known && first + c->known >= src->written) break;
             m = src->meta[first + c->known];
-        } else if (!frame_at(e, first + c->known, &m, NULL) && !disk_header(e, first + c->known, &m)) break;
+        } else if (!header_at(e, first + c->known, &m)) break;
         c->meta[c->known] = m;
     }
     job_t *j = malloc(sizeof *j);
@@ -933,13 +928,11 @@ int prn_clip_frame_info(engine *e, int clip, int64_t frame, prn_frame_info *info
 }
 
 int prn_clip_preview_bgra(engine *e, int clip, int64_t frame, int down, int color, void *dst, int dst_row_bytes) {
-    uint8_t *tmp = malloc(FRAMEBYTES);
     pthread_mutex_lock(&e->lock);
     clip_t *c = clip_get(e, clip);
-    const uint8_t *f = c ? clip_frame(c, frame, tmp) : NULL;
+    const uint8_t *f = c ? clip_frame(c, frame, e->scratch) : NULL;
     int r = !c ? E_ARG : !f ? E_GONE : convert(f, ROWBYTES, WIDTH, HEIGHT, down, color, dst, dst_row_bytes);
     pthread_mutex_unlock(&e->lock);
-    free(tmp);
     return r;
 }
 
@@ -1000,12 +993,12 @@ int prn_clip_export(engine *e, int clip, const char *path, uint32_t codec, int64
     if (!out) return E_IO;
     fprintf(out, "YUV4MPEG2 W%d H%d F%lld:%lld Ip A1:1 C422p10 XYSCSS=422P10\n", WIDTH, HEIGHT,
             (long long)scale, (long long)duration);
-    uint8_t *tmp = malloc(FRAMEBYTES), *frame = malloc(FRAMEBYTES);
+    uint8_t *frame = malloc(FRAMEBYTES);
     uint16_t *y = malloc(WIDTH * HEIGHT * 2), *u = malloc(WIDTH * HEIGHT), *v = malloc(WIDTH * HEIGHT);
     int r = OK;
     for (int64_t i = 0; i < frames && r == OK; i++) {
         pthread_mutex_lock(&e->lock);
-        const uint8_t *f = c->used ? clip_frame(c, i, tmp) : NULL;
+        const uint8_t *f = c->used ? clip_frame(c, i, e->scratch) : NULL;
         if (f) memcpy(frame, f, FRAMEBYTES);
         pthread_mutex_unlock(&e->lock);
         if (!f) { r = E_GONE; break; }
@@ -1027,7 +1020,7 @@ int prn_clip_export(engine *e, int clip, const char *path, uint32_t codec, int64
         if (progress) { double done = (double)(i + 1) / frames; __atomic_store(progress, &done, __ATOMIC_RELAXED); }
     }
     if (fclose(out) != 0 && r == OK) r = E_IO;
-    free(tmp); free(frame); free(y); free(u); free(v);
+    free(frame); free(y); free(u); free(v);
     return r;
 }
 
@@ -1226,6 +1219,7 @@ void prn_engine_destroy(engine *e) {
     free(e->ring_meta);
     free(e->ring_index);
     free(e->background);
+    free(e->scratch);
     free(e);
 }
 

@@ -1,5 +1,4 @@
 using System.Net;
-using System.Runtime.CompilerServices;
 using System.Net.Http.Json;
 using System.Net.Sockets;
 using System.Text.Json;
@@ -9,15 +8,13 @@ using Avalonia.Input;
 using ProtonReplay.App.Models;
 using ProtonReplay.App.ViewModels;
 using ProtonReplay.App.Views;
+using static ProtonReplay.Tests.Rig;
 
 namespace ProtonReplay.Tests;
 
 /// <summary>Each job of the program, run through the view model on the stand-in card.</summary>
 public class JobTests
 {
-    static Task Until(Func<bool> done, int ms = 15000, [CallerArgumentExpression(nameof(done))] string what = "") =>
-        Rig.Until(done, ms, what);
-
     static Task Saved(MainViewModel vm, int count) =>
         Until(() => vm.Clips.Count == count && vm.Clips.All(c => !c.Saving));
 

@@ -40,16 +40,6 @@ public class ProgramTests
             : "";
     }
 
-    static async Task Until(Func<bool> done, int ms = 30000)
-    {
-        var end = Environment.TickCount64 + ms;
-        while (!done())
-        {
-            if (Environment.TickCount64 > end) throw new TimeoutException("waited " + ms + " ms");
-            await Task.Delay(100);
-        }
-    }
-
     static int Count(string text, string part) => text.Split(part).Length - 1;
 
     // Jobs 1 and 14: one copy runs; a second is refused and --force starts anyway; SIGTERM quits
@@ -65,7 +55,7 @@ public class ProgramTests
         var first = new Run(home);
         try
         {
-            await Until(() => Log(home).Contains("attached to DeckLink stand-in"));
+            await Rig.Until(() => Log(home).Contains("attached to DeckLink stand-in"), 30000);
 
             var second = new Run(home);
             var refusal = await second.Process.StandardError.ReadToEndAsync();
@@ -75,7 +65,7 @@ public class ProgramTests
             Assert.Contains($"refused to start: the lock is held by process {first.Process.Id}", Log(home));
 
             var forced = new Run(home, "--force");
-            await Until(() => Count(Log(home), "attached to DeckLink stand-in") == 2);
+            await Rig.Until(() => Count(Log(home), "attached to DeckLink stand-in") == 2, 30000);
             Assert.False(forced.Process.HasExited);
             kill(forced.Process.Id, 15);
             await forced.Process.WaitForExitAsync();
@@ -87,7 +77,7 @@ public class ProgramTests
             Assert.Contains("SIGTERM: shutting down", Log(home));
 
             var again = new Run(home);
-            await Until(() => Count(Log(home), "attached to DeckLink stand-in") == 3);
+            await Rig.Until(() => Count(Log(home), "attached to DeckLink stand-in") == 3, 30000);
             kill(again.Process.Id, 15);
             await again.Process.WaitForExitAsync();
             Assert.Equal(0, again.Process.ExitCode);
