@@ -1,5 +1,5 @@
 /*
- * Stand-in for libprotonreplay, the native bridge of PROTON Replay to a Blackmagic DeckLink card
+ * Stand-in for libprotonreplay, this replay recorder's native bridge to a Blackmagic DeckLink card
  * (capture, a frame ring in RAM with a tail on disk, playout, clips, exports) and to a Contour
  * ShuttleXpress. Neither the card nor its SDK can be had here, so this library simulates one card
  * and does the rest of the work for real on what that card delivers.

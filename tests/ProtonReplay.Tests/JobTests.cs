@@ -204,12 +204,16 @@ public class JobTests
             vm.ApplySettingsCommand.Execute(null);
             await Until(() => vm.IsReady && vm.Capacity == 120);
             await Until(() => File.ReadAllText(Rig.SettingsFile).Contains("\"BufferSeconds\": 2"));
+            vm.SelectedOutputFormat = vm.OutputFormats.Single(c => c.Mode?.Name == "1080p50");
         }
         var settings = JsonDocument.Parse(File.ReadAllText(Rig.SettingsFile)).RootElement;
         Assert.False(settings.GetProperty("HoldLastPicture").GetBoolean());
         Assert.Equal("Ram", settings.GetProperty("Storage").GetString());
+        var log = LogFromNow();
         using (var rig = await Rig.Start(keepSettings: true))
         {
+            Assert.Equal("1080p50", rig.Vm.SelectedOutputFormat.Mode?.Name);
+            Assert.Contains("output 1080p50", log());
             Assert.Equal(2, rig.Vm.BufferSeconds);
             Assert.Equal(1, rig.Vm.MissingIndex);
             Assert.Equal((int)ClipStorage.Ram, rig.Vm.StorageIndex);
@@ -234,6 +238,18 @@ public class JobTests
         Assert.Equal("Live on air: F9", vm.Keyboard.Notice);
         Press(window, Key.F9);
         await Until(() => !vm.ReplayOnAir);
+
+        // The held-mark key repeats its press while held; the clip runs from the first press.
+        var held = vm.Keyboard.Rows.Single(r => r.Choice.Action == ControlAction.MarkWhileHeld);
+        vm.Keyboard.ListenCommand.Execute(held);
+        Press(window, Key.H);
+        window.KeyPress(Key.H, RawInputModifiers.None, PhysicalKey.None, null);
+        await Task.Delay(400);
+        window.KeyPress(Key.H, RawInputModifiers.None, PhysicalKey.None, null);
+        await Task.Delay(100);
+        window.KeyRelease(Key.H, RawInputModifiers.None, PhysicalKey.None, null);
+        await Saved(vm, 1);
+        Assert.True(vm.Clips[0].Frames > 0.4 * vm.PhaseRate, $"{vm.Clips[0].Frames} frames");
 
         vm.Keyboard.ClearCommand.Execute(live);
         Assert.Equal("", live.Key);

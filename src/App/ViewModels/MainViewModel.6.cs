@@ -252,7 +252,7 @@ public sealed partial class MainViewModel : ObservableObject, IControlTarget, IA
             OutputFormats.Add(new OutputChoice(mode, $"{mode.Name} · {StrideHint(mode.Rate)}"));
         // An unknown saved mode falls back to the first entry, which is "Match input" whenever the
         // input has a progressive mode.
-        SelectedOutputFormat = OutputFormats.FirstOrDefault(c => c.Mode?.Name == _settings.OutputMode)
+        SelectedOutputFormat = OutputFormats.FirstOrDefault(c => c.Mode?.Mode.ToString() == _settings.OutputMode)
             ?? OutputFormats.FirstOrDefault();
         if (_settings.OutputMode.Length > 0 && SelectedOutputFormat?.Mode is null)
             Status = $"Output {_settings.OutputMode} does not divide {input.PhaseRate:0.##} fps evenly; back to matching the input";

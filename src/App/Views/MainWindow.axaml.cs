@@ -18,6 +18,9 @@ namespace ProtonReplay.App.Views;
 public partial class MainWindow : Window
 {
     DisplayColorSpace _displayColor = DisplayColorSpace.Bt709;
+    // A held key repeats its press with no release between, so the key holding a mark is kept
+    // until its release, and its repeats take no new IN.
+    Key? _heldMark;
 
     public MainWindow()
     {
@@ -114,6 +117,7 @@ public partial class MainWindow : Window
         if (DataContext is not MainViewModel vm) return;
         // Every key release turns the LED off, even one mapped to no action.
         vm.Keyboard.Dark();
+        if (e.Key == _heldMark) _heldMark = null;
         var action = KeyMap.Match(vm.Keyboard.Map, e);
         if (action != ControlAction.None) vm.Release(action);
     }
@@ -144,6 +148,12 @@ public partial class MainWindow : Window
         vm.Keyboard.Lit(action, new KeyGesture(e.Key, e.KeyModifiers));
         // Unmapped keys stay unhandled so they carry on to the focused control.
         if (action == ControlAction.None) return;
+        if (action == ControlAction.MarkWhileHeld)
+        {
+            e.Handled = true;
+            if (e.Key == _heldMark) return;
+            _heldMark = e.Key;
+        }
         Log.Write($"key {new KeyGesture(e.Key, e.KeyModifiers)}: {action}");
         vm.Execute(action);
         e.Handled = true;
