@@ -96,7 +96,8 @@ public class JobTests
         {
             Assert.Equal(clip.Frames * 5120 * 1080, new FileInfo(clip.FramesPath).Length);
             Assert.True(File.Exists(clip.FramesPath + ".tc"));
-            Assert.True(File.Exists(Path.ChangeExtension(clip.FramesPath, ".json")));
+            // the metadata is written off the interface thread once the frames are saved
+            await Until(() => File.Exists(Path.ChangeExtension(clip.FramesPath, ".json")));
         }
         Assert.Equal("clip-0005.v210", Path.GetFileName(vm.Clips[0].FramesPath));
     }
@@ -118,7 +119,8 @@ public class JobTests
             first.BeginRenameCommand.Execute(null);
             first.NewName = "goal";
             first.KeepNameCommand.Execute(null);
-            await Until(() => File.ReadAllText(Path.Combine(folder, "clip-0001.json")).Contains("\"Label\": \"goal\""));
+            var meta = Path.Combine(folder, "clip-0001.json");
+            await Until(() => File.Exists(meta) && File.ReadAllText(meta).Contains("\"Label\": \"goal\""));
 
             vm.Execute(ControlAction.SelectClip2);
             Assert.Equal(2, vm.SelectedClip!.Number);
