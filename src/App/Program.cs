@@ -41,8 +41,8 @@ static class Program
         }
         finally
         {
-            // The timer goes first so no beat runs against a closed stream; Beat catches only
-            // IOException.
+            // The timer goes first so no new beat starts; one already running may still meet the
+            // closed stream, which Beat ignores.
             _heartbeat?.Dispose();
             _lock?.Dispose();
         }
@@ -111,7 +111,7 @@ static class Program
             _lock.Write(bytes);
             _lock.Flush();
         }
-        catch (IOException) { }
+        catch (Exception e) when (e is IOException or ObjectDisposedException) { }
     }
 
     /// <summary>True when the lock's holder has stopped beating: it cannot be running any more, and
@@ -140,8 +140,10 @@ static class Program
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException)
         {
-            // Pid 0 makes the refusal message leave out the process number.
-            return (0, 0);
+            // Pid 0 makes the refusal message leave out the process number. A lock that cannot be
+            // read is held, as on Windows, where the holder's handle refuses every other open, so
+            // it reads as stamped now.
+            return (0, DateTimeOffset.UtcNow.ToUnixTimeSeconds());
         }
     }
 

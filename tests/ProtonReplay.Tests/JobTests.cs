@@ -2,9 +2,12 @@ using System.Net;
 using System.Net.Http.Json;
 using System.Net.Sockets;
 using System.Text.Json;
+using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
+using Avalonia.Media;
+using Avalonia.VisualTree;
 using ProtonReplay.App.Models;
 using ProtonReplay.App.ViewModels;
 using ProtonReplay.App.Views;
@@ -64,6 +67,14 @@ public class JobTests
         await Until(() => vm.ReplayOnAir);
         vm.Execute(ControlAction.NextLivePhase);
         await Until(() => vm.LiveText.StartsWith("LIVE · phase 2"));
+
+        // A toggle pressed right after Replay back, before a poll, takes live.
+        vm.Execute(ControlAction.Live);
+        await Until(() => !vm.ReplayOnAir);
+        vm.Execute(ControlAction.ReplayBack);
+        vm.Execute(ControlAction.ToggleOnAir);
+        await Task.Delay(300);
+        Assert.False(vm.ReplayOnAir);
     }
 
     // Job 5: every way of marking cuts a clip of its own, written to the clips folder.
@@ -189,6 +200,11 @@ public class JobTests
         vm.ClipLast(0.05);
         await Until(() => vm.Clips.Count == 2 && vm.Clips[0].StateText.EndsWith("· exported"));
         Assert.Single(Directory.GetFiles(vm.ExportsTo, "Clip 2 *.y4m"));
+
+        // A folder the system refuses to create is said, not thrown.
+        vm.ExportsFolder = "/sys/prn-exports";
+        vm.Execute(ControlAction.Export);
+        Assert.StartsWith("Exports folder not reachable: ", vm.Status);
     }
 
     // Job 8: Apply restarts the session on the new settings, and they survive a restart.
@@ -206,6 +222,13 @@ public class JobTests
             vm.ApplySettingsCommand.Execute(null);
             await Until(() => vm.IsReady && vm.Capacity == 120);
             await Until(() => File.ReadAllText(Rig.SettingsFile).Contains("\"BufferSeconds\": 2"));
+            // An output that fails to open leaves the old mode free to be chosen again.
+            var opened = LogFromNow();
+            File.WriteAllText(Unplug, "");
+            vm.SelectedOutputFormat = vm.OutputFormats.Single(c => c.Mode?.Name == "1080p50");
+            File.Delete(Unplug);
+            vm.SelectedOutputFormat = vm.OutputFormats[0];
+            Assert.Contains("output 1080p25", opened());
             vm.SelectedOutputFormat = vm.OutputFormats.Single(c => c.Mode?.Name == "1080p50");
         }
         var settings = JsonDocument.Parse(File.ReadAllText(Rig.SettingsFile)).RootElement;
@@ -297,9 +320,16 @@ public class JobTests
         await Until(() => vm.MarkArmedText.StartsWith("IN ·"));
         Assert.Contains("bounced", log());
 
-        // button 2 held: IN on press, OUT on release
+        // button 2 held: IN on press, OUT on release; its dot turns blue while it is held
         vm.Shuttle.Buttons[1].Choice = ActionChoice.For(ControlAction.MarkWhileHeld);
+        var window = new MainWindow { DataContext = vm };
+        window.Show();
+        window.GetVisualDescendants().OfType<TabControl>().Single().SelectedIndex = 2;
         await Report(0, 2, 0x20, 300);
+        var dot = window.GetVisualDescendants().OfType<Border>()
+            .Single(b => b.Width == 12 && b.DataContext == vm.Shuttle.Buttons[1]);
+        Assert.Equal(Color.FromUInt32(0xFF4FA8FF), ((ISolidColorBrush)dot.Background!).Color);
+        window.Close();
         await Report(0, 2, 0);
         await Saved(vm, 1);
 

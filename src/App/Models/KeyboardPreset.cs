@@ -43,18 +43,18 @@ public sealed class KeyboardPreset
             // Ordinal sort keeps the order the same across cultures and file systems.
             foreach (var file in Directory.EnumerateFiles(Folder, "*.json").OrderBy(f => f, StringComparer.Ordinal))
             {
-                // A malformed file is skipped on its own, so the other files still load.
+                // A malformed or unreadable file is skipped on its own, so the other files still load.
                 try
                 {
                     // Builtin is not serialized, so a loaded preset is never built-in. A file with
-                    // no keys is skipped.
-                    if (JsonSerializer.Deserialize<KeyboardPreset>(File.ReadAllText(file)) is { } p && p.Keys.Count > 0)
+                    // no keys, or null ones, is skipped.
+                    if (JsonSerializer.Deserialize<KeyboardPreset>(File.ReadAllText(file)) is { } p && p.Keys?.Count > 0)
                     {
-                        if (p.Name.Length == 0) p.Name = Path.GetFileNameWithoutExtension(file);
+                        if (string.IsNullOrEmpty(p.Name)) p.Name = Path.GetFileNameWithoutExtension(file);
                         presets.Add(p);
                     }
                 }
-                catch (JsonException) { }
+                catch (Exception e) when (e is JsonException or IOException or UnauthorizedAccessException) { }
             }
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException) { }

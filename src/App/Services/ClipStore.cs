@@ -90,7 +90,7 @@ public sealed class ClipStore
                 if (JsonSerializer.Deserialize<ClipMetadata>(File.ReadAllText(metaPath), Json) is { } meta)
                     clips.Add((meta, frames));
             }
-            catch (JsonException) { /* leave it where someone can see it */ }
+            catch (Exception e) when (e is JsonException or IOException or UnauthorizedAccessException) { /* leave it where someone can see it */ }
         }
         // Ordered by the number stored in the metadata, because file enumeration order is not
         // fixed.

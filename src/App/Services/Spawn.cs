@@ -73,7 +73,8 @@ internal static class Spawn
 
     private static string Drain(int fd, int pid, int timeoutMs)
     {
-        var output = new StringBuilder();
+        // Bytes are kept until the end, so a character split across two reads is decoded whole.
+        var output = new MemoryStream();
         var buffer = new byte[8192];
         var pollfd = new byte[8];
         // One deadline covers the whole run, not each read. The 5000 ms default is five seconds in
@@ -95,9 +96,9 @@ internal static class Spawn
             var n = read(fd, buffer, (IntPtr)buffer.Length);
             // A read error (negative) also ends the loop and keeps what was read.
             if (n <= 0) break;                       // the child closed its end: it finished
-            output.Append(Encoding.UTF8.GetString(buffer, 0, (int)n));
+            output.Write(buffer, 0, (int)n);
         }
-        return output.ToString();
+        return Encoding.UTF8.GetString(output.ToArray());
     }
 
     /// <summary>

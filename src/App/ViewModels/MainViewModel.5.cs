@@ -129,6 +129,7 @@ public sealed partial class MainViewModel : ObservableObject, IControlTarget, IA
     }
 
     private bool _savingSettings;
+    private Task _settingsWrite = Task.CompletedTask;
 
     private void SaveSettings(bool wait = false)
     {
@@ -143,13 +144,16 @@ public sealed partial class MainViewModel : ObservableObject, IControlTarget, IA
         if (_savingSettings && !wait) return;
         _savingSettings = true;
         var settings = _settings;
-        var write = Task.Run(() =>
+        // Chained behind the last write, so the write at close never runs beside the last
+        // once-a-second one.
+        var write = _settingsWrite.ContinueWith(_ =>
         {
             // An empty string means saved. Any other exception faults the task, and the
             // continuation then leaves the status untouched.
             try { settings.Save(); return ""; }
             catch (IOException e) { return "Settings not saved: " + e.Message; }
-        });
+        }, TaskScheduler.Default);
+        _settingsWrite = write;
         if (wait)
         {
             // The close waits at most three seconds, so a blocked write
@@ -225,9 +229,9 @@ public sealed partial class MainViewModel : ObservableObject, IControlTarget, IA
         // not. A mark elsewhere than the playhead reads zero.
         if (_markIn is { } mk)
         {
-            // Max(1, ...) keeps the division finite before the input reports a rate. A 120-frame
-            // offset at 60 frames per second reads 2.0 s.
-            var markRate = mk.Clip?.Meta.PhaseRate ?? Math.Max(1, input.PhaseRate);
+            // Max(1, ...) keeps the division finite before the input reports a rate, and for a
+            // clip whose metadata has none. A 120-frame offset at 60 frames per second reads 2.0 s.
+            var markRate = Math.Max(1, mk.Clip?.Meta.PhaseRate ?? input.PhaseRate);
             var current = CurrentMark();
             var offset = ReferenceEquals(current.Clip, mk.Clip) ? Math.Abs(current.Index - mk.Index) / markRate : 0;
             MarkArmedText = string.Create(System.Globalization.CultureInfo.InvariantCulture, $"IN · {offset:0.0} s");
@@ -413,8 +417,8 @@ public sealed partial class MainViewModel : ObservableObject, IControlTarget, IA
                         // the clip.
                         _ = Task.Run(() => ClipStore.WriteMetadata(saved)).ContinueWith(t =>
                         {
-                            // Only an IOException changes the clip's text.
-                            if (t.Exception?.InnerException is IOException e) saved.StateText = "metadata not written: " + e.Message;
+                            // Any failure changes the clip's text.
+                            if (t.Exception?.InnerException is { } e) saved.StateText = "metadata not written: " + e.Message;
                         }, TaskScheduler.FromCurrentSynchronizationContext());
                     }
                     Log.Write($"clip {clip.Number} saved, lost {st.Lost}");

@@ -280,10 +280,12 @@ public sealed partial class MainViewModel : ObservableObject, IControlTarget, IA
         var source = ReplayOnAir ? OutputSource.Replay : OutputSource.Live;
         try
         {
-            _engine!.CloseOutput(_channel);
-            _channel = _engine.OpenOutput(OutputDevice?.Index ?? 0, target.Mode, source);
-            // _outputMode changes only after OpenOutput returns, so a failed open leaves it naming
-            // the old mode.
+            // After a failed open there is no output left to close.
+            if (_outputMode is not null) _engine!.CloseOutput(_channel);
+            // The old output is closed, so a failed open below leaves no mode named, and choosing
+            // the old mode again opens it.
+            _outputMode = null;
+            _channel = _engine!.OpenOutput(OutputDevice?.Index ?? 0, target.Mode, source);
             _outputMode = target;
             // The reopened channel gets the live phase and loop setting applied again.
             _engine.SetLivePhase(_channel, _livePhase);
@@ -398,6 +400,8 @@ public sealed partial class MainViewModel : ObservableObject, IControlTarget, IA
     {
         if (!Ready) return;
         _engine!.SetSource(_channel, OutputSource.Live);
+        // Set here rather than left to the next poll, as in TakeReplay.
+        ReplayOnAir = false;
         // With a clip loaded, the clip stays cued and only the source changes.
         if (LoadedClip == null) _engine.LoadClip(_channel, -1);   // back to the live edge
         MarksFollow(false, TargetCause.Air);
@@ -407,7 +411,13 @@ public sealed partial class MainViewModel : ObservableObject, IControlTarget, IA
     [RelayCommand]
     public void TakeReplay()
     {
-        if (Ready) _engine!.SetSource(_channel, OutputSource.Replay);
+        if (Ready)
+        {
+            _engine!.SetSource(_channel, OutputSource.Replay);
+            // Set here rather than left to the next poll, so a toggle right after reads what is
+            // on air.
+            ReplayOnAir = true;
+        }
         MarksFollow(true, TargetCause.Air);
         Log.Write("replay");
     }
@@ -416,7 +426,6 @@ public sealed partial class MainViewModel : ObservableObject, IControlTarget, IA
     public void ToggleOnAir()
     {
         if (ReplayOnAir) GoLive(); else TakeReplay();
-        ReplayOnAir = !ReplayOnAir;
     }
 
     [RelayCommand]

@@ -295,11 +295,11 @@ public sealed partial class MainViewModel : ObservableObject, IControlTarget, IA
         _noticeUntil = Environment.TickCount64 + 4000;
         // Clips held in RAM and clips still being saved get no metadata write.
         if (clip.FramesPath.Length == 0 || clip.Saving) return;
-        // The write runs off the interface thread. Its result is handled back on it, and only an
-        // IOException is shown.
+        // The write runs off the interface thread. Its result is handled back on it, and any
+        // failure is shown.
         _ = Task.Run(() => ClipStore.WriteMetadata(clip)).ContinueWith(t =>
         {
-            if (t.Exception?.InnerException is IOException error)
+            if (t.Exception?.InnerException is { } error)
                 clip.StateText = "name not written: " + error.Message;
         }, TaskScheduler.FromCurrentSynchronizationContext());
     }
@@ -372,7 +372,10 @@ public sealed partial class MainViewModel : ObservableObject, IControlTarget, IA
         if (clip.FramesPath.Length > 0)
         {
             try { _store!.Trash(clip); }
-            catch (IOException error) { Status = clip.Name + " not moved to the trash: " + error.Message; }
+            catch (Exception error) when (error is IOException or UnauthorizedAccessException)
+            {
+                Status = clip.Name + " not moved to the trash: " + error.Message;
+            }
         }
         int index = Clips.IndexOf(clip);
         Clips.Remove(clip);
@@ -441,7 +444,7 @@ public sealed partial class MainViewModel : ObservableObject, IControlTarget, IA
                     FormattableString.Invariant($"{clip.Name} {clip.Created:yyyy-MM-dd HH-mm-ss} ({copy}).{format.Format.Extension}"));
             }
         }
-        catch (IOException error)
+        catch (Exception error) when (error is IOException or UnauthorizedAccessException)
         {
             Status = "Exports folder not reachable: " + error.Message;
             return;
@@ -490,7 +493,11 @@ public sealed partial class MainViewModel : ObservableObject, IControlTarget, IA
     {
         string path = ExportsTo;
         try { Directory.CreateDirectory(path); }
-        catch (IOException error) { Status = "Exports folder not reachable: " + error.Message; return; }
+        catch (Exception error) when (error is IOException or UnauthorizedAccessException)
+        {
+            Status = "Exports folder not reachable: " + error.Message;
+            return;
+        }
         if (OpenFolder is null) return;
         try { await OpenFolder(path); }
         catch (EngineException error) { Status = "Exports folder not opened: " + error.Message; }

@@ -86,6 +86,8 @@ public sealed partial class MainViewModel : ObservableObject, IControlTarget, IA
                     // Off the UI thread: the window must stay responsive while the folder is checked.
                     var file = Path.Combine(folder, "ring.v210");
                     string refused = await Task.Run(() => Storage.Prepare(folder, need, file));
+                    // A close while the folder was checked stops the start here, quietly.
+                    ct.ThrowIfCancellationRequested();
                     if (refused.Length > 0)
                         {
                         this.Status = "Buffer stays in RAM: " + refused;

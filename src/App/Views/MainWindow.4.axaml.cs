@@ -41,9 +41,11 @@ public partial class MainWindow : Window
             Width = 12,
             Height = 12,
             CornerRadius = new CornerRadius(6),
-            Margin = new Thickness(0, 0, 8, 0),
-            Background = new ImmutableSolidColorBrush(0xFF444444)
+            Margin = new Thickness(0, 0, 8, 0)
         };
+        // The grey is set at style priority, below the held style's, which a local value would
+        // outrank.
+        dot.SetValue(Border.BackgroundProperty, new ImmutableSolidColorBrush(0xFF444444), BindingPriority.Style);
         DockPanel.SetDock(dot, Dock.Left);
         // While Held is true the dot carries the "held" class, and this style swaps its grey fill
         // for blue.
