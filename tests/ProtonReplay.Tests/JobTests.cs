@@ -325,10 +325,11 @@ public class JobTests
         var window = new MainWindow { DataContext = vm };
         window.Show();
         window.GetVisualDescendants().OfType<TabControl>().Single().SelectedIndex = 2;
-        await Report(0, 2, 0x20, 300);
+        await Report(0, 2, 0x20);
+        await Until(() => vm.Shuttle.Buttons[1].Held);
         var dot = window.GetVisualDescendants().OfType<Border>()
             .Single(b => b.Width == 12 && b.DataContext == vm.Shuttle.Buttons[1]);
-        Assert.Equal(Color.FromUInt32(0xFF4FA8FF), ((ISolidColorBrush)dot.Background!).Color);
+        await Until(() => ((ISolidColorBrush)dot.Background!).Color == Color.FromUInt32(0xFF4FA8FF), 2000);
         window.Close();
         await Report(0, 2, 0);
         await Saved(vm, 1);
