@@ -104,12 +104,13 @@ static class Program
             var bytes = Encoding.UTF8.GetBytes(string.Create(
                 System.Globalization.CultureInfo.InvariantCulture,
                 $"{Environment.ProcessId} {DateTimeOffset.UtcNow.ToUnixTimeSeconds()}"));
-            // Rewind and truncate so the file holds only this beat, with no tail left from a
-            // longer earlier one.
+            // Rewind, write over the last beat and then cut the file to this one, so a starting
+            // copy never reads it empty (which Silent takes for a dead holder) and no tail is left
+            // from a longer earlier beat.
             _lock.Position = 0;
-            _lock.SetLength(0);
             _lock.Write(bytes);
             _lock.Flush();
+            _lock.SetLength(bytes.Length);
         }
         catch (Exception e) when (e is IOException or ObjectDisposedException) { }
     }
