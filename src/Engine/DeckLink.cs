@@ -39,7 +39,7 @@ public static class DeckLink
         {
             // A device the driver lists but will not describe is skipped rather than
             // reported as a blank entry.
-            if (Native.DeviceInfoGet(index, out var info) == 0)
+            if (Native.DeviceInfoGet(index, out var info) == Native.Ok)
                 devices.Add(ToDevice(index, info));
         }
 

@@ -157,9 +157,9 @@ public sealed class ReplayEngine : IDisposable
             // the method returns true.
             int n = Native.FrameCopy(Handle, index, p, rowBytes, out var i);
             info = ToInfo(i);
-            // -5 means the frame is already gone and becomes false; every other negative result
-            // throws.
-            if (n == -5)
+            // ErrorGone means the frame is already gone and becomes false; every other negative
+            // result throws.
+            if (n == Native.ErrorGone)
                 return false;
             Check(n, "Copying a frame");
             return true;
@@ -178,7 +178,7 @@ public sealed class ReplayEngine : IDisposable
             int n = Native.FramePreviewBgra(Handle, index, downscale, (int)color,
                 p, rowBytes, out var i);
             info = ToInfo(i);
-            if (n == -5)
+            if (n == Native.ErrorGone)
                 return false;
             Check(n, "Converting a frame");
             return true;
@@ -370,7 +370,7 @@ public sealed class ReplayEngine : IDisposable
         {
             // An entry that cannot be read is skipped, so positions in the list need not match the
             // native indices.
-            if (Native.ExportFormatGet(i, out var info) == 0)
+            if (Native.ExportFormatGet(i, out var info) == Native.Ok)
                 list.Add(new ExportFormat(new FourCC(info.Codec),
                     Text(info.Name, 64), Text(info.Details, 64),
                     Text(info.Extension, 8), info.BitsPerPixel));
@@ -425,9 +425,9 @@ public sealed class ReplayEngine : IDisposable
         {
             int n = Native.ClipPreviewBgra(Handle, clip, frame, downscale,
                 (int)color, p, rowBytes);
-            // Unlike TryPreview, no header comes back here; -5 still means the frame is gone and
-            // becomes false.
-            if (n == -5)
+            // Unlike TryPreview, no header comes back here; ErrorGone still means the frame is gone
+            // and becomes false.
+            if (n == Native.ErrorGone)
                 return false;
             Check(n, "Converting a clip frame");
             return true;
@@ -498,7 +498,7 @@ public sealed class ReplayEngine : IDisposable
         info = ToInfo(i);
         // Only an exact zero counts as success here, while Check lets any non-negative result
         // pass.
-        return n == 0;
+        return n == Native.Ok;
     }
 
     public bool TryGetClipFrameInfo(int clip, long frame, out FrameInfo info)
@@ -507,7 +507,7 @@ public sealed class ReplayEngine : IDisposable
         info = ToInfo(i);
         // As with TryGetFrameInfo, only a zero result counts, and the header is converted whatever
         // the result.
-        return n == 0;
+        return n == Native.Ok;
     }
 
     /// <summary>

@@ -43,7 +43,7 @@ public sealed partial class MainViewModel : ObservableObject, IControlTarget, IA
             // 60000) gives 59.94 fps. A zero or negative duration gives 0 fps.
             double fps = num > 0 ? (double)den / num : 0;
             // Only v210 drops the "≈" prefix; every other codec is shown as approximate.
-            string approx = f.Format.Codec == FourCC.Parse("v210") ? "" : "≈ ";
+            string approx = f.Format.Codec == FourCC.V210 ? "" : "≈ ";
             // Decimal units: 1e9 bytes and up shows GB with one decimal, smaller totals show whole
             // MB.
             string size = total >= 1e9

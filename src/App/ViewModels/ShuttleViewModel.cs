@@ -86,7 +86,7 @@ public sealed partial class ShuttleViewModel : ObservableObject, IDisposable
     /// <summary>
     /// One last accepted press time per button, indexed 0 to 4.
     /// </summary>
-    private readonly long[] _pressedAt = new long[5];
+    private readonly long[] _pressedAt = new long[Shuttle.ButtonCount];
     private uint _held;
 
     public ShuttleViewModel(ShuttleSettings settings, IControlTarget target)
@@ -97,7 +97,7 @@ public sealed partial class ShuttleViewModel : ObservableObject, IDisposable
         // the seventh entry.
         if (this._settings.RingSpeeds.Length < 7)
             this._settings.RingSpeeds = new[] { 5.0, 10, 20, 25, 50, 75, 100 };
-        this.Buttons = new ObservableCollection<ShuttleButton>(Enumerable.Range(1, 5).Select(n => new ShuttleButton(n, settings)));
+        this.Buttons = new ObservableCollection<ShuttleButton>(Enumerable.Range(1, Shuttle.ButtonCount).Select(n => new ShuttleButton(n, settings)));
         this.RingSteps = new ObservableCollection<RingStep>(Enumerable.Range(1, 7).Select(p => new RingStep(p, settings)));
         this.JogPhases = settings.JogPhases;
         this.RingModeIndex = settings.RingHold ? 0 : 1;
@@ -169,7 +169,7 @@ public sealed partial class ShuttleViewModel : ObservableObject, IDisposable
         this.JogText = string.Create(CultureInfo.InvariantCulture, $"Jog: {state.Jog} detents");
         this.RawText = "Last report: " + string.Join(' ', state.LastReport.Select(b => b.ToString("x2", CultureInfo.InvariantCulture)));
         for (int b = 0; b < this.Buttons.Count; b++)
-            this.Buttons[b].Held = (state.Buttons & (1u << (4 + b))) != 0;
+            this.Buttons[b].Held = (state.Buttons & (1u << (Shuttle.FirstButtonBit + b))) != 0;
 
         if (state.Ring != this._lastRing)
             {
@@ -186,7 +186,7 @@ public sealed partial class ShuttleViewModel : ObservableObject, IDisposable
 
         for (int b = 0; b < this.Buttons.Count; b++)
             {
-            int bit = 4 + b;
+            int bit = Shuttle.FirstButtonBit + b;
             bool down = (state.Buttons & (1u << bit)) != 0;
             if ((state.Pressed & (1u << bit)) != 0)
                 {
