@@ -1,7 +1,7 @@
 namespace ProtonReplay.App.Services;
 
 /// <summary>
-/// What <see cref="ApiServer"/> may ask of the application.
+/// What <see cref="ControlApi"/> may ask of the application.
 /// </summary>
 /// <remarks>
 /// The server does not cut a clip or read a button. It passes on what it was asked, and each

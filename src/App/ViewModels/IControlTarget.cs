@@ -3,10 +3,10 @@ using ProtonReplay.App.Models;
 namespace ProtonReplay.App.ViewModels;
 
 /// <summary>
-/// What <see cref="RemoteControl"/> may ask of the application.
+/// What <see cref="ShuttleViewModel"/> may ask of the application.
 /// </summary>
 /// <remarks>
-/// The remote works through the same entry points as the panel rather than through a second copy
+/// The shuttle works through the same entry points as the panel rather than through a second copy
 /// of the logic. Asking here means the same as pressing the matching button.
 /// </remarks>
 public interface IControlTarget

@@ -59,8 +59,8 @@ public sealed partial class MainViewModel : ObservableObject, IControlTarget, IA
         string key = SelectedExportRate?.Key ?? "";
         if (key == "phases") return RationalFor(PhaseRate);
         var parts = key.Split('/');
-        if (parts.Length == 2 && long.TryParse(parts[0], System.Globalization.CultureInfo.InvariantCulture, out long n)
-                              && long.TryParse(parts[1], System.Globalization.CultureInfo.InvariantCulture, out long d))
+        if (parts.Length == 2 && long.TryParse(parts[0], CultureInfo.InvariantCulture, out long n)
+                              && long.TryParse(parts[1], CultureInfo.InvariantCulture, out long d))
             return (n, d);
         // A null selection or a key that is neither "phases" nor "n/d" lands here. Max(1, …) keeps
         // a phase count of zero from dividing by zero.

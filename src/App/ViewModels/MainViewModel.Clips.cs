@@ -18,7 +18,7 @@ public sealed partial class MainViewModel : ObservableObject, IControlTarget, IA
     /// </summary>
     public ApiResult Mark(string which)
     {
-        return OnReplayThread(() =>
+        return OnInterfaceThread(() =>
         {
             if (!Ready) return new ApiResult(false, "No picture: the card is not running");
             switch (which)
@@ -83,8 +83,6 @@ public sealed partial class MainViewModel : ObservableObject, IControlTarget, IA
 
         int before = Clips.Count;
         CreateClip(null, from, to, name);
-        // This is a frame rate floored at 1, the divisor that turns a frame count into seconds.
-        double seconds = Math.Max(1, _input.PhaseRate);
         // CreateClip returns nothing, so an unchanged count is the only sign that it refused the
         // clip.
         if (Clips.Count == before)
@@ -95,11 +93,11 @@ public sealed partial class MainViewModel : ObservableObject, IControlTarget, IA
         }
         // Show inserts new clips at the front, so Clips[0] is the one just cut. The frame count
         // includes both ends: frames 100..159 at 60 give 60 frames, which is 1.00 s.
-        LastEvent = $"{Clips[0].Name}: {(to - from + 1) / seconds:0.00} s";
-        return new ApiResult(true, LastEvent, from, to, (to - from + 1) / seconds, 0, Clips[0].Name);
+        LastEvent = $"{Clips[0].Name}: {(to - from + 1) / rate:0.00} s";
+        return new ApiResult(true, LastEvent, from, to, (to - from + 1) / rate, 0, Clips[0].Name);
     }
 
-    /// <summary>Calls back later on the replay thread, for whatever has to wait without blocking it.</summary>
+    /// <summary>Calls back later on the interface thread, for whatever has to wait without blocking it.</summary>
     private static void Later(int ms, Action work)
     {
         DispatcherTimer wait = new(TimeSpan.FromMilliseconds(Math.Max(1, ms)),
@@ -116,8 +114,8 @@ public sealed partial class MainViewModel : ObservableObject, IControlTarget, IA
         if (!Ready || _input.Newest < 0)
             return;
         _markIn = CurrentMark();
-        string where = _markIn.Value.Clip is { } available
-            ? $"in {available.Name} frame {_markIn.Value.Index}"
+        string where = _markIn.Value.Clip is { } clip
+            ? $"in {clip.Name} frame {_markIn.Value.Index}"
             : $"in {_markIn.Value.Index}";
         Log.Write(where);
         Poll();
@@ -195,9 +193,9 @@ public sealed partial class MainViewModel : ObservableObject, IControlTarget, IA
         // check.
         if (!SessionOnDisk && ClipsInRam + wanted > ClipRamBudget)
         {
-            double seconds = Math.Max(1, _input.PhaseRate);
+            double rate = Math.Max(1, _input.PhaseRate);
             Status = string.Create(CultureInfo.InvariantCulture,
-                $"Clip not created: {(outPoint - inPoint + 1) / seconds:0.0} s takes " +
+                $"Clip not created: {(outPoint - inPoint + 1) / rate:0.0} s takes " +
                 $"{wanted / 1e9:0.0} GB and the clips already" +
                 $" hold {ClipsInRam / 1e9:0.0} of the {ClipRamBudget / 1e9:0.0} GB this machine can spare." +
                 $" Keep the clips on a disk in Settings, or remove one.");
@@ -259,14 +257,14 @@ public sealed partial class MainViewModel : ObservableObject, IControlTarget, IA
         Clip clip = new(metadata, file, startsAt) { EngineId = entry, Saving = true, StateText = "copying" };
         Show(clip);
         Revision++;
-        bool afterOnAir = ActivateNewClip(clip);
+        bool activated = ActivateNewClip(clip);
         Log.Write(source is null
             ? $"clip {number} in={inPoint} out={outPoint} newest={_input.Newest} -> {file}"
             : $"clip {number} cut from {source.Name} frames {inPoint}-{outPoint} -> {file}");
         string fromDescription = source is not null
             ? $"{source.Name}, frames {inPoint + 1}–{outPoint + 1}"
             : outPoint >= LiveIndex() - _settings.Phases ? "the live picture" : "the buffer";
-        string stayedOnAir = afterOnAir
+        string stayedOnAir = activated
             ? ""
             : " · " + (LoadedClip?.Name ?? "the replay") + " stays active";
         Notice = string.Create(CultureInfo.InvariantCulture,

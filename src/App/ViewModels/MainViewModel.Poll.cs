@@ -376,12 +376,11 @@ public sealed partial class MainViewModel : ObservableObject, IControlTarget, IA
             var clipBytes = Clips.Where(c => c.EngineId >= 0 && !SessionOnDisk).Sum(c => c.Frames) * SlotBytes;
             SaveSettings();
             RefreshFreeSpace();
-            var clipsIn = SessionOnDisk
+            DiskText = SessionOnDisk
                 ? string.Create(System.Globalization.CultureInfo.InvariantCulture,
                     $"Disk: {_freeBytes / 1e9:0} GB free ≈ {_freeBytes / (SlotBytes * Math.Max(1.0, input.PhaseRate)):0} s of clips")
                 : string.Create(System.Globalization.CultureInfo.InvariantCulture,
                     $"Clips in RAM: {clipBytes / 1e9:0.0} of {ClipRamBudget / 1e9:0.0} GB");
-            DiskText = clipsIn;
             var codec = input.EncodeLost <= 0 && input.DecodeFailed <= 0 && input.DecodeSlow <= 0 ? "" :
                 string.Create(System.Globalization.CultureInfo.InvariantCulture,
                     $" codec={input.EncodeLost} unencoded/{input.DecodeFailed} undecoded/{input.DecodeSlow} slow, worst {input.DecodeWorstUs / 1000.0:0.0} ms");

@@ -71,8 +71,7 @@ public sealed partial class MainViewModel : ObservableObject, IControlTarget, IA
                 }
             engine.SetQuadOrder(this._settings.QuadOrder);
 
-            var (ramNow, disk) = this.Split();
-            double tail = disk;
+            var (ramNow, tail) = this.Split();
             Log.Write(string.Create(CultureInfo.InvariantCulture,
                 $"buffer {this.BufferSeconds:0} s = {this.AskedGiB:0.#} GiB asked, RAM cap {RamCapGiB:0.#} -> RAM {ramNow:0.#} + disk {tail:0.#}"));
             // With no tail or no folder set, the whole buffer stays in RAM and no ring file is

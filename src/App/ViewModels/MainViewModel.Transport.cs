@@ -489,14 +489,14 @@ public sealed partial class MainViewModel : ObservableObject, IControlTarget, IA
 
     // The jog listener and the API both get here — anything else marshals to the UI
     // thread, so the command does the same thing it would from a button.
-    private static T OnReplayThread<T>(Func<T> work) =>
+    private static T OnInterfaceThread<T>(Func<T> work) =>
         Avalonia.Threading.Dispatcher.UIThread.CheckAccess() ? work() : Avalonia.Threading.Dispatcher.UIThread.Invoke(work);
 
     /// <summary>
     /// The buffer length is inclusive: frames 0..4999 at 50 fps give 100 s. The -4 and 2 here must
     /// match the defaults in ClipAroundEvent.
     /// </summary>
-    public ApiState State() => OnReplayThread(() => new ApiState(
+    public ApiState State() => OnInterfaceThread(() => new ApiState(
         Ready, ReplayOnAir, Oldest, Newest, PhaseRate,
         PhaseRate > 0 && Newest >= 0 ? (Newest - Oldest + 1) / PhaseRate : 0,
         -4, 2,   // the event window the Clip button cuts by default
@@ -506,7 +506,7 @@ public sealed partial class MainViewModel : ObservableObject, IControlTarget, IA
     // One event: the clip runs from fromSeconds to toSeconds around the live frame,
     // backdated by agoMs for a caller whose button was late. When its end is not
     // filmed yet, the cut waits for it.
-    public ApiResult ClipAroundEvent(double? fromSeconds, double? toSeconds, double agoMs, string? name) => OnReplayThread(() =>
+    public ApiResult ClipAroundEvent(double? fromSeconds, double? toSeconds, double agoMs, string? name) => OnInterfaceThread(() =>
     {
         if (!Ready || _input.Newest < 0)
             return new ApiResult(false, "No picture: the card is not running", -1, -1, 0, 0);
@@ -540,7 +540,7 @@ public sealed partial class MainViewModel : ObservableObject, IControlTarget, IA
     // Jog: a clip of the last few seconds, exactly so — the in point is a whole number
     // of frames back from the live frame the channel counts. No wait: the end is NOW,
     // and the channel has already passed it.
-    public ApiResult ClipLastSeconds(double seconds, string? name) => OnReplayThread(() =>
+    public ApiResult ClipLastSeconds(double seconds, string? name) => OnInterfaceThread(() =>
     {
         if (!Ready || _input.Newest < 0)
             return new ApiResult(false, "No picture: the card is not running", -1, -1, 0, 0);
