@@ -1,5 +1,3 @@
-using System.Runtime.CompilerServices;
-
 namespace ProtonReplay.Engine;
 
 /// <summary>Everything the engine reports about one video frame, plus its playback phase.</summary>

@@ -1,5 +1,3 @@
-using System.Net.NetworkInformation;
-
 namespace ProtonReplay.App.Services;
 
 public enum CheckState { Good, Warn, Info, Bad }

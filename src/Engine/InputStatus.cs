@@ -1,11 +1,3 @@
-using System.Net.NetworkInformation;
-using System.Text.Json;
-using System.Text.Json.Nodes;
-using Avalonia;
-using Avalonia.Media;
-using Avalonia.Media.Imaging;
-using Avalonia.Platform;
-
 namespace ProtonReplay.Engine;
 
 /// <summary>
